@@ -1,0 +1,6 @@
+namespace GameplayServerMetrics.Server.Management
+{
+    public interface IServerController
+    {
+    }
+}
