@@ -112,9 +112,7 @@ namespace GameplayServerMetrics
 
         protected override async Task<bool> handle(IHttpRequest context)
         {
-            _managementable.Shutdown();
-
-            return await Task.FromResult(true);
+            return await Task.FromResult(_managementable.Shutdown());
         }
     }
 }

@@ -15,7 +15,7 @@ namespace GameplayServerMetrics.Server.Matchmaking
     {
         #region Metrics
         /// <summary>
-        /// Declared but never set here; only the player and bot gauges change in UpdateStats.
+        /// Seconds from Run until a game was found.
         /// </summary>
         private static readonly Gauge AwaitGame = Metrics.CreateGauge("game_awaiting", "How long the server await game from queue");
         private static readonly Gauge BotsCount = Metrics.CreateGauge("bots_count", "Count of AI in the game");
@@ -42,6 +42,7 @@ namespace GameplayServerMetrics.Server.Matchmaking
         private readonly IPublicHostResolver _hostResolver;
         private ConnectionMultiplexer _redisConnection;
         private ChannelMessageQueue _redisQueue;
+        private ITimer _awaitGameTimer;
 
         public RedisMatchmaking(string redisUrl, MatchmakingSettings settings)
         {
@@ -70,6 +71,7 @@ namespace GameplayServerMetrics.Server.Matchmaking
         {
             try
             {
+                _awaitGameTimer = AwaitGame.NewTimer();
                 _redisConnection = ConnectionMultiplexer.Connect(_redisUrl);
 
                 BeginAwaitGame();
@@ -193,6 +195,7 @@ namespace GameplayServerMetrics.Server.Matchmaking
                 }
 
                 CurrentMatchInfo = gameInfo;
+                _awaitGameTimer.ObserveDuration();
 
                 OnGameFound?.Invoke(gameInfo);
             }
