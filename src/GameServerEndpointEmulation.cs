@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -39,11 +40,18 @@ namespace GameplayServerMetrics
             Console.WriteLine($"... New client accepted");
 
             Task.Run(() => {
-                while (client.Connected)
-
+                try
                 {
-                    client.GetStream().Write(Encoding.UTF8.GetBytes($"Gameplay data..."));
-                    System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5));
+                    while (client.Connected)
+
+                    {
+                        client.GetStream().Write(Encoding.UTF8.GetBytes($"Gameplay data..."));
+                        System.Threading.Thread.Sleep(TimeSpan.FromSeconds(5));
+                    }
+                }
+                catch (IOException)
+                {
+                    // The client went away while data was being written.
                 }
 
                 client.Close();

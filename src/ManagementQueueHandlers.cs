@@ -4,12 +4,19 @@ using GameplayServerMetrics.Server.Matchmaking;
 using Newtonsoft.Json;
 using StackExchange.Redis;
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace GameplayServerMetrics
 {
     abstract class AbstractServerManagementHandler<T> : IHttpModule
     {
+        /// <summary>
+        /// Management calls must send "Authorization: Bearer" with this token; with none set, all are refused.
+        /// </summary>
+        private static readonly string Token = Environment.GetEnvironmentVariable("MANAGEMENT_TOKEN");
+
         protected IMatchmakigQueue _managementable { get; private set; }
 
         protected AbstractServerManagementHandler(IMatchmakigQueue managementable)
@@ -25,6 +32,13 @@ namespace GameplayServerMetrics
             try 
             {
                 response.SetNonCacheable();
+
+                request.Headers.TryGetValue("Authorization", out string authorization);
+                if (string.IsNullOrEmpty(Token) || !CryptographicOperations.FixedTimeEquals(
+                        Encoding.UTF8.GetBytes(authorization ?? ""), Encoding.UTF8.GetBytes("Bearer " + Token)))
+                {
+                    throw new HttpErrorException(HttpStatusCode.Unauthorized, "Unauthorized");
+                }
 
                 T data = await handle(request);
 

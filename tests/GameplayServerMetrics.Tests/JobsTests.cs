@@ -11,6 +11,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -27,7 +28,11 @@ namespace GameplayServerMetrics.Tests
         private const string Queue = "test.match_queue";
         private static readonly string RedisUrl = Environment.GetEnvironmentVariable("REDIS_URL") ?? "localhost:6379";
         private static readonly IDatabase Redis = ConnectionMultiplexer.Connect(RedisUrl).GetDatabase();
-        private static readonly HttpClient Http = new HttpClient();
+        private const string Token = "test-token";
+        private static readonly HttpClient Http = new HttpClient
+        {
+            DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", Token) }
+        };
 
         private static int FreePort()
         {
@@ -48,7 +53,7 @@ namespace GameplayServerMetrics.Tests
             double.Parse(Regex.Match(text, $"^{name} (\\S+)$", RegexOptions.Multiline).Groups[1].Value, CultureInfo.InvariantCulture);
 
         /// <summary>
-        /// The built program, started as a user starts it, with its four environment variables.
+        /// The built program, started as a user starts it, with its environment variables.
         /// </summary>
         private sealed class ServerProcess : IDisposable
         {
@@ -67,6 +72,8 @@ namespace GameplayServerMetrics.Tests
                 info.Environment["GAMEPLAY_PORT"] = GameplayPort.ToString();
                 info.Environment["MANAGEMENT_PORT"] = ManagementPort.ToString();
                 info.Environment["GAMEPLAY_DURATION"] = gameplayDuration.ToString();
+                info.Environment["MANAGEMENT_TOKEN"] = Token;
+                info.Environment["PUBLIC_IP"] = "127.0.0.2";
                 Process = Process.Start(info);
                 Process.OutputDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
                 Process.BeginOutputReadLine();
@@ -102,6 +109,8 @@ namespace GameplayServerMetrics.Tests
             Assert.Equal("up", (string)JObject.Parse(body)["Details"]["Redis"]["Status"]);
             Assert.Equal(200, (await server.Get("/readiness-check")).Item1);
 
+            var anonymous = await new HttpClient().GetAsync($"http://localhost:{server.ManagementPort}/management/queue/unsubscribe");
+            Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
             Assert.Equal("True", (await server.Get("/management/queue/status")).Item2);
             await server.Get("/management/queue/unsubscribe");
             Assert.Equal("False", (await server.Get("/management/queue/status")).Item2);
@@ -122,7 +131,7 @@ namespace GameplayServerMetrics.Tests
             Redis.ListRightPush(Queue, "game-1");
             Redis.Publish(RedisChannel.Literal(Queue), "x");
             Assert.True(server.WaitFor(".. Done"));
-            Assert.Equal("127.0.0.1:5000", (string)Redis.StringGet("match"));
+            Assert.Equal("127.0.0.2:5000", (string)Redis.HashGet("match", "game-1"));
 
             using (var client = new TcpClient("localhost", server.GameplayPort))
             {
@@ -148,9 +157,9 @@ namespace GameplayServerMetrics.Tests
         }
 
         [Fact]
-        public void GameQueuedBeforeRunStartsAtOnceButAnEmptyEntryIsNoGame()
+        public void GameQueuedBeforeRunStartsAtOnceButAnEmptyEntryIsNoGameAndAnUnpublishedGameGoesBack()
         {
-            Redis.KeyDelete(Queue);
+            Redis.KeyDelete(new RedisKey[] { Queue, "match" });
             var found = new List<string>();
 
             var idle = new RedisMatchmaking(RedisUrl, MatchmakingSettings.Default);
@@ -166,6 +175,20 @@ namespace GameplayServerMetrics.Tests
             busy.Run();
             Assert.Equal(new[] { "game-2" }, found);
             Assert.False(busy.IsQueueSubscribed);
+
+            var errors = new List<Exception>();
+            var failing = new RedisMatchmaking(RedisUrl, MatchmakingSettings.Default);
+            failing.OnGameFound += found.Add;
+            failing.OnError += errors.Add;
+            Redis.StringSet("match", "not a hash");
+            Redis.ListRightPush(Queue, "game-3");
+            failing.Run();
+            Assert.Single(errors);
+            Assert.Equal(new[] { "game-2" }, found);
+            Assert.True(failing.IsQueueSubscribed);
+            failing.QueueUnsubscribe();
+            Assert.Equal("game-3", (string)Redis.ListLeftPop(Queue));
+            Redis.KeyDelete("match");
         }
 
         [Fact]

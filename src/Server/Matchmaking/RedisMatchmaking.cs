@@ -48,7 +48,7 @@ namespace GameplayServerMetrics.Server.Matchmaking
         {
             Settings = settings;
             _redisUrl = redisUrl;
-            _hostResolver = new StaticIpResolver("127.0.0.1", 5000);
+            _hostResolver = new StaticIpResolver(Environment.GetEnvironmentVariable("PUBLIC_IP") ?? "127.0.0.1", 5000);
         }
 
         /// <summary>
@@ -202,6 +202,10 @@ namespace GameplayServerMetrics.Server.Matchmaking
             catch (Exception e)
             {
                 InternalOnError(e);
+                if (IsMatchStarted) return;
+                // The popped game did not start: put it back at the head and keep awaiting games.
+                _redisConnection.GetDatabase().ListLeftPush(ConstructServerQueueName(), gameInfo);
+                QueueSubscribe();
             }
         }
 
@@ -210,9 +214,8 @@ namespace GameplayServerMetrics.Server.Matchmaking
             IDatabase db = _redisConnection.GetDatabase();
 
             var endpoint = _hostResolver.Resolve();
-            // Every server writes the same "match" key, so the last game to start overwrites the
-            // address set by the others.
-            db.StringSet("match", $"{endpoint.Address}:{endpoint.Port}");
+            // The "match" hash maps each game to the endpoint of the server that runs it.
+            db.HashSet("match", gameInfo, $"{endpoint.Address}:{endpoint.Port}");
         }
 
         private void OnQueuePublishing(string queue, string message)
