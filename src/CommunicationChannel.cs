@@ -14,7 +14,7 @@ namespace GameplayServerMetrics
     class CommunicationChannel
     {
         private Task _serverTask;
-        private readonly CancellationTokenSource _cancellationToken = new CancellationTokenSource();
+        private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
         public CommunicationChannel(int port, IMatchmakigQueue matchmaking)
         {
@@ -43,7 +43,7 @@ namespace GameplayServerMetrics
                 .AddRoute("/management/shutdown", new MatchmakingShutdownHandler(matchmaking))
                 .AddRoute("/metrics", new PrometheusHandler());
 
-            _serverTask = HttpServer.ListenAsync(new IPEndPoint(IPAddress.Any, port), false, serverConfig, _cancellationToken.Token);
+            _serverTask = HttpServer.ListenAsync(new IPEndPoint(IPAddress.Any, port), false, serverConfig, _cancellationTokenSource.Token);
         }
 
         public void Init()
@@ -52,7 +52,7 @@ namespace GameplayServerMetrics
         }
         public void Stop()
         {
-            _cancellationToken.Cancel();
+            _cancellationTokenSource.Cancel();
             _serverTask.Wait();
         }
     }
